@@ -1,0 +1,8 @@
+using NinjaTrader.NinjaScript.Indicators;
+
+namespace NinjaTrader.NinjaScript.Indicators
+{
+    public class Indicator : NinjaTrader.Gui.NinjaScript.IndicatorRenderBase
+    {
+    }
+}
