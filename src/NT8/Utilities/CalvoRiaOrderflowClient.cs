@@ -112,7 +112,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             string userAgent,
             CancellationToken token)
         {
-            var request = (HttpWebRequest)WebRequest.Create(NegotiateUrl);
+            var request = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("CALVORIA_NEGOTIATE_URL") ?? NegotiateUrl);
             request.Method = "GET";
             request.Accept = "application/json";
             request.UserAgent = string.IsNullOrWhiteSpace(userAgent) ? "NinjaTrader/8" : userAgent;
