@@ -137,12 +137,6 @@ namespace GreeksFeed
 
 		private async Task ServeClientAsync(HttpContext context)
 		{
-			if (!context.WebSockets.IsWebSocketRequest)
-			{
-				context.Response.StatusCode = StatusCodes.Status400BadRequest;
-				return;
-			}
-
 			WebSocket socket = await context.WebSockets.AcceptWebSocketAsync("json.webpubsub.azure.v1");
 			lock (sockets)
 				sockets.Add(socket);

@@ -41,16 +41,12 @@ namespace NinjaTrader.Gui
 {
 	public enum PlotStyle { Dot, Hash }
 
+	// A plot's brush and width: nothing is drawn here.
 	public class Stroke
 	{
 		public Stroke(System.Windows.Media.Brush brush, float width)
 		{
-			Brush = brush;
-			Width = width;
 		}
-
-		public System.Windows.Media.Brush Brush { get; private set; }
-		public float Width { get; private set; }
 	}
 }
 
@@ -66,20 +62,14 @@ namespace NinjaTrader.Gui.Tools { internal static class Namespace { } }
 
 namespace System.Windows.Media
 {
-	// WPF's brush, reduced to its name: nothing is drawn here.
+	// WPF's brush: nothing is drawn here.
 	public class Brush
 	{
-		internal Brush(string name)
-		{
-			Name = name;
-		}
-
-		public string Name { get; private set; }
 	}
 
 	public static class Brushes
 	{
-		public static readonly Brush Magenta = new Brush("Magenta");
-		public static readonly Brush Transparent = new Brush("Transparent");
+		public static readonly Brush Magenta = new Brush();
+		public static readonly Brush Transparent = new Brush();
 	}
 }
