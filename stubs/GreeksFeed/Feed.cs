@@ -178,6 +178,10 @@ namespace GreeksFeed
 				if (socket.State == WebSocketState.CloseReceived)
 					await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "closed", CancellationToken.None);
 			}
+			catch (WebSocketException)
+			{
+				// The client went away without the close handshake, as it does when stopped: drop it.
+			}
 			finally
 			{
 				lock (sockets)
