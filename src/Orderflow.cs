@@ -52,7 +52,7 @@ namespace orderflow_proto
             get { return convexityOrderflow / 100.0; }
         }
 
-    public double OneDexOrderflowValue
+        public double OneDexOrderflowValue
         {
             get { return oneDexOrderflow / 100.0; }
         }
