@@ -129,8 +129,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     {
                         string json = reader.ReadToEnd();
                         JObject root = JObject.Parse(json);
-                        JToken urls = root["websocket_urls"];
-                        JObject websocketUrls = urls as JObject;
+                        JObject websocketUrls = root["websocket_urls"] as JObject;
                         JToken orderflowUrl = websocketUrls == null ? null : websocketUrls[OrderflowHub];
                         JToken prefix = root["prefix"];
 
