@@ -25,7 +25,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         public static void Register(calvoriaOrderflow indicator)
         {
             string key = indicator.APIKey;
-            string tick = indicator.ticker ?? string.Empty;
+            string ticker = indicator.ticker ?? string.Empty;
             
             if (string.IsNullOrWhiteSpace(key) || key == "Insert Key Here")
             {
@@ -33,7 +33,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 return;
             }
             
-            string clientKey = key + "|" + tick.Trim().ToUpperInvariant();
+            string clientKey = key + "|" + ticker.Trim().ToUpperInvariant();
 
             lock (SyncRoot)
             {
