@@ -1,5 +1,3 @@
-using NinjaTrader.NinjaScript.Indicators;
-
 namespace NinjaTrader.NinjaScript.Indicators
 {
     public class Indicator : NinjaTrader.Gui.NinjaScript.IndicatorRenderBase
